@@ -1,0 +1,554 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Linq;
+using System.Timers;
+using System.Threading;
+using System.Diagnostics;
+using System.Collections.Generic;
+using System.IO.Ports;
+using System.Globalization;
+
+using BitMap.Protocol;
+
+using Modbus.Device;
+using Modbus.IO;
+
+namespace BlueCAL1S.Protocol
+{
+    /// <summary>
+    /// Owns the serial port and Modbus RTU master. It finds sensors, polls the chosen addresses one
+    /// per timer slot, and raises DatalogsCollectedEvent once every chosen address has reported in
+    /// the current round.
+    /// </summary>
+    public class Controller
+    {
+        /// <summary>
+        /// Static, so the round counter is shared across all Controller instances.
+        /// </summary>
+        private static int datalogRec = 0;
+
+        /// <summary>
+        /// The timer ticks every 10 ms. Each tick only checks whether PollingFrequency ms have
+        /// passed since the last poll.
+        /// </summary>
+        private static int TimerInterval = 10;
+        /// <summary>
+        /// Modbus read timeout in ms. It also bounds how long one tick can hold _lock when a sensor
+        /// does not answer.
+        /// </summary>
+        private static int SessionTimeout = 500;
+
+        public event SNConnectedEventHandler SNConnectedEvent;
+        public event DatalogReceivedEventHandler DatalogReceivedEvent;
+        public event DatalogsCollectedEventHandler DatalogsCollectedEvent;
+
+        public void ClearAll()
+        {
+            datalogRec = 0;
+            datalogs.Clear();
+            addresses.Clear();
+        }
+
+        public SerialPort SerialDevice
+        {
+            get { return serialdevice; }
+            // Copies only the line settings into the existing port, because the Modbus master was
+            // built around this instance. An open port is closed first, and the next Start()
+            // reopens it.
+            set
+            {
+                SerialPort sport = value;
+                if (serialdevice.IsOpen) serialdevice.Close();
+                serialdevice.PortName = sport.PortName;
+                serialdevice.BaudRate = sport.BaudRate;
+                serialdevice.DataBits = sport.DataBits;
+                serialdevice.Parity = sport.Parity;
+                serialdevice.StopBits = sport.StopBits;
+            }
+        }
+        
+        public int PollingFrequency { get; set; }
+
+        public bool Started { get; set; }
+        public bool Paused { get; set; }
+
+        private List<Datalog> datalogs = new List<Datalog>(20);
+        private Dictionary<int, string> SNS = new Dictionary<int, string>(20);
+
+        public List<LarkDevice> Devices = new List<LarkDevice>(20);
+        private List<int> addresses = new List<int>(20);
+        
+        private DateTime datalogDateTime;
+
+        private readonly object _lock = new object();
+        
+        private SerialPort serialdevice;
+
+        private DateTime datalogSampleTime;
+        private int index;//index is used for QueryDatalog within lock for async calling
+        private readonly Stopwatch _stopwatch = new Stopwatch();
+
+        private IModbusMaster modbusMaster;
+        private System.Timers.Timer timer;
+
+        public Controller()
+        {
+            PollingFrequency = 1000;
+
+            serialdevice = new SerialPort();
+            timer = new System.Timers.Timer(TimerInterval);
+
+            // The controller subscribes to its own events so that discovery and reading results
+            // update its state before any outside handler sees them.
+            SNConnectedEvent += new SNConnectedEventHandler(SNConnected);
+            DatalogReceivedEvent += new DatalogReceivedEventHandler(DatalogReceived);
+
+            modbusMaster = ModbusSerialMaster.CreateRtu(serialdevice);
+            modbusMaster.Transport.ReadTimeout = SessionTimeout;
+        }
+
+        public void Start()
+        {
+            try
+            {
+                if (!serialdevice.IsOpen) serialdevice.Open();
+            }
+            catch (Exception e) { LogHelper.WriteLog(GetType(), e); }
+        }
+
+        public void QueryDatalogStarted()
+        {
+            // Turns the full-round period into a per-device slot. For example, 1000 ms with 4
+            // devices gives 250 ms per poll, and 10 devices give 100 ms, which is raised to 125.
+            int pm = addresses.Count > 0 ? PollingFrequency / addresses.Count : PollingFrequency;
+            if (pm < 125) pm = 125;
+            // Overwrites PollingFrequency, so calling this again divides the already-divided
+            // value.
+            PollingFrequency = pm;
+            timer.Interval = TimerInterval;
+            datalogSampleTime = DateTime.Now;
+            try
+            {
+                // Unsubscribing first keeps the handler attached exactly once when this method is
+                // called more than once.
+                timer.Elapsed -= QueryDatalogTick;
+            }
+            finally
+            {
+                index = 0;
+                timer.Elapsed += QueryDatalogTick;
+            }
+            timer.Start();
+
+            timer.Enabled = true;
+
+            Started = true;
+            Paused = false;
+        }
+
+        public void DatalogStop()
+        {
+            try
+            {
+                timer.Stop();
+                serialdevice.Close();
+                Started = false;
+            }
+            catch (Exception e) { LogHelper.WriteLog(GetType(), e); }
+        }
+
+        /// <summary>
+        /// Polls the next chosen address in the round; the exception is logged rather than thrown,
+        /// so a bus error does not stop the timer.
+        /// </summary>
+        public void QueryDatalog()
+        {
+            try
+            {
+                QueryDatalog(addresses.ToArray());
+            }
+            catch (Exception e) { LogHelper.WriteLog(GetType(), e); }
+        }
+
+        public void QueryDatalog(int[] iAddress)
+        {
+            Start();
+
+            // Wraps index around the address count; an empty array makes this throw
+            // DivideByZeroException.
+            index %= iAddress.Length;
+
+            try
+            {
+                ushort[] inputs = modbusMaster.ReadInputRegisters((byte)(iAddress[index]),
+                            (ushort)RegisterModbusCAL.Reading, (ushort)(0x0c));//(0x2000), (0x000C)
+                Datalog data = new Datalog();
+                data.Address = iAddress[index];
+                using (MemoryStream ms = new MemoryStream())
+                {
+                    BinaryWriter bw = new BinaryWriter(ms);
+                    for (int i = 0; i < inputs.Length; i++)
+                    {
+                        // BitConverter is little-endian on this platform, so writing d[1] before
+                        // d[0] rebuilds the big-endian byte order that Decoding expects.
+                        byte[] d = BitConverter.GetBytes(inputs[i]);
+                        bw.Write(d[1]);
+                        bw.Write(d[0]);
+                    }
+
+                    data.Decoding(ms.ToArray());
+                }
+                
+                // Runs the controller's own DatalogReceived synchronously on the timer thread.
+                DatalogReceivedEvent.Invoke(data);
+            }
+            catch (Exception e) { LogHelper.WriteLog(GetType(), e); }
+        }
+
+        /// <summary>
+        /// Ignores a serial number already in the list, so rediscovery keeps the first address it
+        /// was seen on.
+        /// </summary>
+        private void SNConnected(LarkMain larkMain, int address)
+        {
+            foreach (LarkDevice l in Devices)
+                if (l.SerialNumber.Equals(larkMain.SensorSN))
+                    return;
+            LarkDevice larkDevice = new LarkDevice();
+            larkDevice.SerialNumber = larkMain.SensorSN;
+            larkDevice.Address = address;
+            larkDevice.IsChosen = false;
+            larkDevice.DeviceInfo = larkMain;
+            Devices.Add(larkDevice);
+        }
+
+        /// <summary>
+        /// Marks the first device with this serial number and queues its address for polling; an
+        /// unknown serial number is ignored.
+        /// </summary>
+        public void SNActivated(string strSerialNumber)
+        {
+            foreach (LarkDevice l in Devices)
+            {
+                if (l.SerialNumber.Equals(strSerialNumber))
+                {
+                    l.IsChosen = true;
+                    // Adding the same serial number twice puts the same address in the list twice,
+                    // and the round then never reaches the count it needs.
+                    addresses.Add(l.Address);
+                    return;
+                }
+            }
+        }
+
+        public void SNDeactivated(string strSerialNumber)
+        {
+            foreach (LarkDevice l in Devices)
+            {
+                if (l.SerialNumber.Equals(strSerialNumber))
+                {
+                    l.IsChosen = false;
+                    addresses.Remove(l.Address);
+                    return;
+                }
+            }
+        }
+
+        /// <summary>
+        /// A round is complete when one reading per chosen address has arrived; duplicate addresses
+        /// within a round are dropped.
+        /// </summary>
+        private void DatalogReceived(Datalog data)
+        {
+            if (!addresses.Contains(data.Address))
+                return;
+            if (DatalogAlreadyExisted(data)) return;
+
+            datalogs.Add(data);
+
+            if (datalogs.Count == addresses.Count)
+            {
+                datalogRec++;
+                datalogDateTime = DateTime.Now;
+                lock (datalogs)
+                {
+                    try
+                    {
+                        // Handlers receive the live list and it is cleared right after they
+                        // return, so they must copy the list to keep the readings.
+                        DatalogsCollectedEvent.Invoke(datalogRec, datalogDateTime, datalogs);
+                    }
+                    catch (Exception e) { LogHelper.WriteLog(GetType(), e); }
+                }
+                datalogs.Clear();
+            }
+        }
+
+        private bool DatalogAlreadyExisted(Datalog data)
+        {
+            int self = data.Address;
+            foreach (Datalog d in datalogs)
+                if (d.Address == self)
+                    return true;
+
+            return false;
+        }
+
+        public string GetSNFromAddress(int address)
+        {
+            if (SNS.ContainsKey(address)) return SNS[address];
+            else return null;
+        }
+
+        public string GetSNFromIndex(int index)
+        {
+            if (index < addresses.Count) return GetSNFromAddress(addresses[index]);
+            else return null;
+        }
+
+        public int GetAddressFromSN(string serialNumber)
+        {
+            foreach (KeyValuePair<int, string> pair in SNS)
+            {
+                if (pair.Value == serialNumber) return pair.Key;
+            }
+            // 0 is returned when no sensor has that serial number; it is the Modbus broadcast
+            // address.
+            return 0x00;
+        }
+
+
+        private void QueryDatalogTick(object sender, ElapsedEventArgs e)
+        {
+            // _lock keeps ticks from overlapping, because System.Timers.Timer can fire on several
+            // pool threads while a slow Modbus read is still running.
+            lock (_lock)
+            {
+                DateTime current = DateTime.Now;
+                if ((current - datalogSampleTime).TotalMilliseconds >= PollingFrequency)
+                {
+                    QueryDatalog();
+                    // Moves to the next address even when the read failed, so one silent sensor
+                    // cannot stall the rotation.
+                    index++;
+                    datalogSampleTime = current;
+                }
+            }
+        }
+
+
+        public void SetDAQFrequency(int millseconds)
+        {
+            PollingFrequency = millseconds;
+        }
+
+        public void ResetREC()
+        {
+            datalogRec = 0;
+            datalogs.Clear();
+        }
+
+        public int GetDevicesCount()
+        {
+            return Devices.Count;
+        }
+
+        public void AcquireSensor(int[] iAddress)
+        {
+            Start();
+            // Sensor Activation
+            for (int i = 0; i < iAddress.Length; i++)
+            {
+                try
+                {
+                    // The BasicInfo block is 39 registers, which is 78 bytes, for LarkMain to
+                    // parse.
+                    ushort[] bytes = modbusMaster.ReadInputRegisters((byte)iAddress[i],
+                        (ushort)RegisterModbusCAL.BasicInfo, (ushort)39);
+                    LarkMain larkmain = new LarkMain(false);
+                    using (MemoryStream ms = new MemoryStream())
+                    {
+                        BinaryWriter bw = new BinaryWriter(ms);
+                        for (int j = 0; j < bytes.Length; j++)
+                        {
+                            byte[] d = BitConverter.GetBytes(bytes[j]);
+                            bw.Write(d[1]);
+                            bw.Write(d[0]);
+                        }
+                        ms.Seek(0, SeekOrigin.Begin);
+                        larkmain.Serialize(ms, FileAccess.Read);
+                    }
+                    SNConnectedEvent.Invoke(larkmain, iAddress[i]);
+                    // Dictionary.Add throws when an address is scanned twice, and the catch only
+                    // logs it, so the first serial number stays mapped to that address.
+                    SNS.Add(iAddress[i], larkmain.SensorSN);
+                }
+                catch (Exception e)
+                {
+                    LogHelper.WriteLog(GetType(), e.Message);
+                }
+            }
+        }
+
+        public bool GetSensorInformation(string serialNumber, ref LarkMain larkMain)
+        {
+            Start();
+            int address = GetAddressFromSN(serialNumber);
+            try
+            {
+                ushort[] bytes = modbusMaster.ReadInputRegisters((byte)address,
+                    (ushort)RegisterModbusCAL.BasicInfo, (ushort)39);
+                using (MemoryStream ms = new MemoryStream())
+                {
+                    BinaryWriter bw = new BinaryWriter(ms);
+                    for (int j = 0; j < bytes.Length; j++)
+                    {
+                        byte[] b = BitConverter.GetBytes(bytes[j]);
+                        bw.Write(b[1]);
+                        bw.Write(b[0]);
+                    }
+                    ms.Seek(0, SeekOrigin.Begin);
+                    larkMain.Serialize(ms, FileAccess.Read);
+                }
+            }
+            catch (Exception e)
+            {
+                LogHelper.WriteLog(GetType(), e.Message);
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Writing 0xFFFF to a command register triggers the action. After a 500 ms wait the status
+        /// register is read into result. When the status read fails, result keeps its incoming
+        /// value.
+        /// </summary>
+        public void RestoreUserCalibrationData(string serialNumber, ref ushort result)
+        {
+            Start();
+            int address = GetAddressFromSN(serialNumber);
+
+            try
+            {
+                // restore factory calibration
+                ushort data = 0xFFFF;
+                modbusMaster.WriteSingleRegister((byte)address, (ushort)(RegisterModbusCAL.RestoreCalibration), data);
+                LogHelper.WriteLog(GetType(), string.Format("Restored Sensor {0} Factory Calibration", serialNumber));
+            }
+            catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
+
+            Thread.Sleep(500);
+            try
+            {
+                ushort[] wsp = modbusMaster.ReadInputRegisters((byte)address,
+                    (ushort)RegisterModbusCAL.RestoreCalibrationStatus, (ushort)1);
+                result = wsp[0];
+            }
+            catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
+        }
+
+        public void ZeroCalibrate(string serialNumber, ref ushort result)
+        {
+            Start();
+            int address = GetAddressFromSN(serialNumber);
+
+            try
+            {
+                ushort data = 0xFFFF;
+                modbusMaster.WriteSingleRegister((byte)address,
+                    (ushort)(RegisterModbusCAL.ZeroCalibration), data);
+                LogHelper.WriteLog(GetType(), "Zero Calibrate " + serialNumber);
+            }
+            catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
+
+            Thread.Sleep(500);
+            try
+            {
+                ushort[] wsp = modbusMaster.ReadInputRegisters((byte)address,
+                    (ushort)RegisterModbusCAL.ZeroCalibrationStatus, (ushort)1);
+                result = wsp[0];
+            }
+            catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
+        }
+
+        public void SpanCalibrate(string serialNumber, uint uSpan, ref ushort result)
+        {
+            Start();
+            int address = GetAddressFromSN(serialNumber);
+
+            try
+            {
+                // Splits uSpan into high and low words, e.g. 0x00012345 becomes {0x0001, 0x2345},
+                // and writes them high word first.
+                string str = string.Format("{0:X8}", uSpan);
+                Array.Reverse(BitConverter.GetBytes(uSpan));
+                ushort[] span = new ushort[]{
+                      ushort.Parse(str.Substring(0, 4), NumberStyles.HexNumber),
+                      ushort.Parse(str.Substring(4, 4), NumberStyles.HexNumber)
+                    };
+                modbusMaster.WriteMultipleRegisters((byte)address, 
+                    (ushort)(RegisterModbusCAL.SpanCalibration), span);
+                LogHelper.WriteLog(GetType(), "Span Calibrate " + serialNumber);
+            }
+            catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
+
+            Thread.Sleep(500);
+            try
+            {
+                ushort[] wsp = modbusMaster.ReadInputRegisters((byte)address,
+                    (ushort)RegisterModbusCAL.SpanCalibrationStatus, (ushort)1);
+                result = wsp[0];
+            }
+            catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
+        }
+
+        public void ApplyCalibrationData(string serialNumber, ref ushort result)
+        {
+            Start();
+            int address = GetAddressFromSN(serialNumber);
+
+            try
+            {
+                ushort data = 0xFFFF;
+                modbusMaster.WriteSingleRegister((byte)address, 
+                    (ushort)(RegisterModbusCAL.ActivateCalibration), data);
+                LogHelper.WriteLog(GetType(), string.Format("Overwriting Sensor {0} Calibration Data...", serialNumber));
+            }
+            catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
+
+            Thread.Sleep(500);
+            try
+            {
+                ushort[] wsp = modbusMaster.ReadInputRegisters((byte)address, 
+                    (ushort)RegisterModbusCAL.ActivateCalibrationStatus, (ushort)1);
+                result = wsp[0];
+            }
+            catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
+        }
+
+        public void HeatOnOff(int iAddress, bool bOn, ref ushort result)
+        {
+            Start();
+            try
+            {
+                // The heater uses 0x00FF for on, not 0xFFFF as the calibration commands do.
+                ushort data = (ushort)(bOn ? 0xFF : 0x00);
+                modbusMaster.WriteSingleRegister((byte)iAddress,
+                    (ushort)(RegisterModbusCAL.Heater), data);
+                LogHelper.WriteLog(GetType(), bOn ? "Heat On" : "Heat Off");
+            }
+            catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
+
+            Thread.Sleep(500);
+            try
+            {
+                ushort[] wsp = modbusMaster.ReadInputRegisters((byte)iAddress,
+                    (ushort)RegisterModbusCAL.HeaterStatus, (ushort)1);
+                result = wsp[0];
+            }
+            catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
+        }
+    }
+}
