@@ -123,7 +123,7 @@ namespace BitMap.Protocol
         /// <param name="propertyName"></param>
         public void SetReadOnly(String propertyName)
         {
-
+            SetPropertyReadOnly(this, propertyName, true);
         }
 
         /// <summary>

@@ -6,6 +6,8 @@ using System.Windows.Forms ;
 using System.IO;
 using System.Drawing.Design;
 
+using BlueCAL1S.Protocol;
+
 namespace BitMap.Protocol
 {
     /// <summary>

@@ -1,11 +1,54 @@
 using System;
 using System.Text;
+using System.Collections.Generic;
 using System.Reflection;
 
 namespace BlueCAL1S.Protocol
 {
     public static class TypeHelper
     {
+        #region Sensor tables
+        /// <summary>
+        /// Sensor classes by their code
+        /// </summary>
+        public static Dictionary<byte, string> SensorTypeDict = new Dictionary<byte, string>
+        {
+            { 1, "Infrared" },
+            { 2, "Electrochemical" },
+            { 3, "Catalytic" },
+            { 4, "Photoionization" }
+        };
+
+        /// <summary>
+        /// Gases by their sub id: the shown name first, then the full name
+        /// </summary>
+        public static Dictionary<int, string[]> SensorSubIdDict = new Dictionary<int, string[]>
+        {
+            { 1, new string[] { "CH4", "Methane" } },
+            { 2, new string[] { "CO2", "Carbon Dioxide" } },
+            { 3, new string[] { "C3H8", "Propane" } },
+            { 4, new string[] { "CO", "Carbon Monoxide" } }
+        };
+
+        /// <summary>
+        /// Reading units by their code
+        /// </summary>
+        public static Dictionary<byte, string> ReadingUnitDict = new Dictionary<byte, string>
+        {
+            { 1, "ppm" },
+            { 2, "%VOL" },
+            { 3, "%LEL" }
+        };
+
+        /// <summary>
+        /// Text of a date's ASCII bytes (YYYYMMDD), with padding NULs and spaces trimmed
+        /// </summary>
+        public static string ConvertToString(byte[] bytes)
+        {
+            return Encoding.ASCII.GetString(bytes).Trim(new char[] { '\0', ' ' });
+        }
+        #endregion
+
         /// <summary>
         /// Writes as much of source as fits starting at index. It does nothing when index is at the
         /// last slot or beyond, so a one-byte array is never written.
