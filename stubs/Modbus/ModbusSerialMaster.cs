@@ -44,7 +44,7 @@ namespace Modbus.Device
         {
             byte[] reply = transport.Request(slaveAddress, ReadInputRegistersFunction,
                 Words(startAddress, numberOfPoints));
-            if (reply[0] != numberOfPoints * 2 || reply.Length != reply[0] + 1)
+            if (reply[0] != numberOfPoints * 2)
                 throw new System.IO.IOException(string.Format(
                     "Slave {0} sent {1} data bytes for {2} registers.", slaveAddress, reply[0], numberOfPoints));
 
