@@ -3,6 +3,8 @@ using System.Text;
 using System.Collections.Generic;
 using System.Reflection;
 
+using BitMap.Protocol;
+
 namespace BlueCAL1S.Protocol
 {
     public static class TypeHelper
@@ -45,7 +47,7 @@ namespace BlueCAL1S.Protocol
         /// </summary>
         public static string ConvertToString(byte[] bytes)
         {
-            return Encoding.ASCII.GetString(bytes).Trim(new char[] { '\0', ' ' });
+            return CommonSetting.BytesToString(bytes);
         }
         #endregion
 
