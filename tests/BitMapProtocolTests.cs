@@ -106,7 +106,10 @@ namespace Protocol.Tests
                 Assert.Equal(1250, CommonSetting.StringToTemp("25.0"));
                 Assert.Equal(0xFFFF, CommonSetting.StringToTemp(""));
                 Assert.Equal("1.5", CommonSetting.MyToString(1.5f));
-                Assert.Equal(0f, CommonSetting.ToFloat("abc"));
+                Assert.Equal(1.5f, CommonSetting.ToFloat("1.5"));
+                // Empty or unparsable text is the unset marker.
+                Assert.Equal("", CommonSetting.MyToString(CommonSetting.ToFloat("")));
+                Assert.Equal(float.NaN, CommonSetting.ToFloat("abc"));
             }
             finally { Thread.CurrentThread.CurrentCulture = culture; }
 

@@ -24,13 +24,19 @@ namespace Protocol.Tests
         public string ControllerPort { get { return Path.Combine(folder, "controller"); } }
 
         public SensorLine()
+            : this("1;1;1;1;Methane;SN0001;20260115;20290115;3;%LEL;100;50;10;20;5;30;1250;1253;1302;48211;51007;1013;1020;1245",
+                "2;2;1;2;CO2;SN0002;20260301;20290301;2;%VOL;5;2;1;2;1;2;-2;1248;1296;50003;50110;1012;1018;-3")
+        {
+        }
+
+        /// <summary>
+        /// Each sensor a line: address; 15 record fields; 8 readings
+        /// </summary>
+        internal SensorLine(params string[] sensorLines)
         {
             Directory.CreateDirectory(folder);
             string sensors = Path.Combine(folder, "sensors.txt");
-            File.WriteAllLines(sensors, new[] {
-                "# address; 15 record fields; 8 readings",
-                "1;1;1;1;Methane;SN0001;20260115;20290115;3;%LEL;100;50;10;20;5;30;1250;1253;1302;48211;51007;1013;1020;1245",
-                "2;2;1;2;CO2;SN0002;20260301;20290301;2;%VOL;5;2;1;2;1;2;-2;1248;1296;50003;50110;1012;1018;-3" });
+            File.WriteAllLines(sensors, sensorLines);
 
             string device = Path.Combine(folder, "device");
             Start("socat", string.Format("pty,raw,echo=0,link={0} pty,raw,echo=0,link={1}", device, ControllerPort));
@@ -60,9 +66,10 @@ namespace Protocol.Tests
         }
     }
 
-    public class ControllerTests : IClassFixture<SensorLine>
+    public class ControllerTests : IClassFixture<SensorLine>, IDisposable
     {
         private readonly SensorLine line;
+        private Controller connected;
 
         public ControllerTests(SensorLine line)
         {
@@ -75,7 +82,15 @@ namespace Protocol.Tests
             controller.SerialDevice = new SerialPort(line.ControllerPort, 19200);
             controller.Start();
             controller.AcquireSensor(new[] { 1, 3, 2 });
-            return controller;
+            return connected = controller;
+        }
+
+        /// <summary>
+        /// Stops a test's polling even when the test fails, so the next test has the line to itself
+        /// </summary>
+        public void Dispose()
+        {
+            if (connected != null) connected.DatalogStop();
         }
 
         [Fact]
@@ -104,6 +119,18 @@ namespace Protocol.Tests
             Assert.True(controller.Devices[1].IsChosen);
             Assert.Equal("SN0002", controller.GetSNFromIndex(0));
             Assert.Null(controller.GetSNFromIndex(1));
+
+            // The sensor at 2 is replaced: a rescan maps 2 to the new serial number.
+            using (SensorLine replaced = new SensorLine(
+                "2;2;1;2;CO2;SN0003;20260301;20290301;2;%VOL;5;2;1;2;1;2;-2;1248;1296;50003;50110;1012;1018;-3"))
+            {
+                controller.SerialDevice = new SerialPort(replaced.ControllerPort, 19200);
+                controller.AcquireSensor(new[] { 2 });
+                controller.DatalogStop();
+            }
+            Assert.Equal("SN0003", controller.GetSNFromAddress(2));
+            Assert.Equal(2, controller.GetAddressFromSN("SN0003"));
+            Assert.Equal(0, controller.GetAddressFromSN("SN0002"));
         }
 
         [Fact]
@@ -112,11 +139,14 @@ namespace Protocol.Tests
             Controller controller = Connect();
             BlockingRounds rounds = new BlockingRounds();
             controller.DatalogsCollectedEvent += rounds.Add;
+            // A second activation of the same sensor changes nothing.
+            controller.SNActivated("SN0001");
             controller.SNActivated("SN0001");
             controller.SNActivated("SN0002");
             controller.ResetREC();
             controller.SetDAQFrequency(250);
             controller.QueryDatalogStarted();
+            Assert.Equal(250, controller.PollingFrequency);
 
             Tuple<int, List<Datalog>> round = rounds.Next();
             Assert.Equal(1, round.Item1);
@@ -126,15 +156,26 @@ namespace Protocol.Tests
                 new int[] { second.GasReading, second.DetectorTemp, second.GasRef, second.GasPressure, second.GasReading2 });
 
             controller.DatalogStop();
-            controller.SNDeactivated("SN0002");
-            Assert.False(controller.Devices[1].IsChosen);
+            // Sensor 2 is deselected in the middle of a round, once sensor 1 has answered.
+            bool deselect = true;
+            controller.DatalogReceivedEvent += delegate(Datalog data)
+            {
+                if (deselect && data.Address == 1)
+                {
+                    deselect = false;
+                    controller.SNDeactivated("SN0002");
+                }
+            };
             controller.ResetREC();
             rounds.Clear();
             controller.QueryDatalogStarted();
             round = rounds.Next();
             controller.DatalogStop();
+            Assert.False(controller.Devices[1].IsChosen);
             Assert.Equal(1, round.Item1);
             Assert.Equal(1, round.Item2.Single().Address);
+            // PollingFrequency stays the full-round period after a restart.
+            Assert.Equal(250, controller.PollingFrequency);
 
             controller.ClearAll();
             Assert.Null(controller.GetSNFromIndex(0));
@@ -156,6 +197,11 @@ namespace Protocol.Tests
         public void CalibrationCommandsReturnTheSensorStatus()
         {
             Controller controller = Connect();
+            // The commands take turns with the polling on the bus.
+            controller.SNActivated("SN0001");
+            controller.SNActivated("SN0002");
+            controller.SetDAQFrequency(250);
+            controller.QueryDatalogStarted();
             ushort zero = 0, span = 0, apply = 0, restore = 0;
             controller.ZeroCalibrate("SN0001", ref zero);
             controller.SpanCalibrate("SN0001", 0x00012345, ref span);
@@ -163,9 +209,12 @@ namespace Protocol.Tests
             controller.RestoreUserCalibrationData("SN0001", ref restore);
             Assert.Equal(new ushort[] { 1, 1, 1, 1 }, new[] { zero, span, apply, restore });
 
-            // No sensor has that serial number: the result stays as it was.
+            // No sensor has that serial number: nothing goes to the broadcast address, so there
+            // is no status to wait for, and the result stays as it was.
             ushort result = 7;
+            Stopwatch watch = Stopwatch.StartNew();
             controller.ZeroCalibrate("SN9999", ref result);
+            Assert.True(watch.ElapsedMilliseconds < 500);
             Assert.Equal(7, result);
             controller.DatalogStop();
         }

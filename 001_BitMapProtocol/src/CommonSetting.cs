@@ -300,10 +300,11 @@ namespace BitMap.Protocol
         /// <returns></returns>
         public static float ToFloat(String data)
         {
-            // Unlike the integer converters, empty or unparsable text gives 0 here, not NaN, so an
-            // unset float cannot round-trip through MyToString.
+            // Empty or unparsable text gives NaN, the float unset marker that MyToString shows as
+            // empty text.
             Single m_data = 0;
-            Single.TryParse(data, out m_data);
+            if (!Single.TryParse(data, out m_data))
+                m_data = Single.NaN;
             return m_data;
         }
         #endregion

@@ -45,9 +45,12 @@ namespace BlueCAL1S.Protocol
 
         public void ClearAll()
         {
-            datalogRec = 0;
-            datalogs.Clear();
-            addresses.Clear();
+            lock (_lock)
+            {
+                datalogRec = 0;
+                datalogs.Clear();
+                addresses.Clear();
+            }
         }
 
         public SerialPort SerialDevice
@@ -86,6 +89,7 @@ namespace BlueCAL1S.Protocol
         private SerialPort serialdevice;
 
         private DateTime datalogSampleTime;
+        private int pollingSlot;//ms from one poll to the next, PollingFrequency shared among the chosen addresses
         private int index;//index is used for QueryDatalog within lock for async calling
         private readonly Stopwatch _stopwatch = new Stopwatch();
 
@@ -123,9 +127,8 @@ namespace BlueCAL1S.Protocol
             // devices gives 250 ms per poll, and 10 devices give 100 ms, which is raised to 125.
             int pm = addresses.Count > 0 ? PollingFrequency / addresses.Count : PollingFrequency;
             if (pm < 125) pm = 125;
-            // Overwrites PollingFrequency, so calling this again divides the already-divided
-            // value.
-            PollingFrequency = pm;
+            // PollingFrequency keeps the full-round period, so calling this again divides it anew.
+            pollingSlot = pm;
             timer.Interval = TimerInterval;
             datalogSampleTime = DateTime.Now;
             try
@@ -224,33 +227,44 @@ namespace BlueCAL1S.Protocol
         }
 
         /// <summary>
-        /// Marks the first device with this serial number and queues its address for polling; an
-        /// unknown serial number is ignored.
+        /// Marks the first device with this serial number and queues its address for polling once;
+        /// an unknown serial number is ignored.
         /// </summary>
         public void SNActivated(string strSerialNumber)
         {
-            foreach (LarkDevice l in Devices)
+            lock (_lock)
             {
-                if (l.SerialNumber.Equals(strSerialNumber))
+                foreach (LarkDevice l in Devices)
                 {
-                    l.IsChosen = true;
-                    // Adding the same serial number twice puts the same address in the list twice,
-                    // and the round then never reaches the count it needs.
-                    addresses.Add(l.Address);
-                    return;
+                    if (l.SerialNumber.Equals(strSerialNumber))
+                    {
+                        l.IsChosen = true;
+                        // An address already queued is not queued again, so the round still
+                        // reaches the count it needs.
+                        if (!addresses.Contains(l.Address)) addresses.Add(l.Address);
+                        return;
+                    }
                 }
             }
         }
 
+        /// <summary>
+        /// Takes the device's address out of polling and drops the round collected so far, which
+        /// could otherwise never match the new address count.
+        /// </summary>
         public void SNDeactivated(string strSerialNumber)
         {
-            foreach (LarkDevice l in Devices)
+            lock (_lock)
             {
-                if (l.SerialNumber.Equals(strSerialNumber))
+                foreach (LarkDevice l in Devices)
                 {
-                    l.IsChosen = false;
-                    addresses.Remove(l.Address);
-                    return;
+                    if (l.SerialNumber.Equals(strSerialNumber))
+                    {
+                        l.IsChosen = false;
+                        addresses.Remove(l.Address);
+                        datalogs.Clear();
+                        return;
+                    }
                 }
             }
         }
@@ -313,20 +327,21 @@ namespace BlueCAL1S.Protocol
             {
                 if (pair.Value == serialNumber) return pair.Key;
             }
-            // 0 is returned when no sensor has that serial number; it is the Modbus broadcast
-            // address.
+            // 0 is returned when no sensor has that serial number. It is the Modbus broadcast
+            // address, so the commands send nothing for it.
             return 0x00;
         }
 
 
         private void QueryDatalogTick(object sender, ElapsedEventArgs e)
         {
-            // _lock keeps ticks from overlapping, because System.Timers.Timer can fire on several
-            // pool threads while a slow Modbus read is still running.
+            // _lock keeps ticks from overlapping each other and the commands on the Modbus master,
+            // because System.Timers.Timer can fire on several pool threads while a slow Modbus
+            // read is still running.
             lock (_lock)
             {
                 DateTime current = DateTime.Now;
-                if ((current - datalogSampleTime).TotalMilliseconds >= PollingFrequency)
+                if ((current - datalogSampleTime).TotalMilliseconds >= pollingSlot)
                 {
                     QueryDatalog();
                     // Moves to the next address even when the read failed, so one silent sensor
@@ -345,8 +360,11 @@ namespace BlueCAL1S.Protocol
 
         public void ResetREC()
         {
-            datalogRec = 0;
-            datalogs.Clear();
+            lock (_lock)
+            {
+                datalogRec = 0;
+                datalogs.Clear();
+            }
         }
 
         public int GetDevicesCount()
@@ -360,33 +378,35 @@ namespace BlueCAL1S.Protocol
             // Sensor Activation
             for (int i = 0; i < iAddress.Length; i++)
             {
-                try
+                lock (_lock)
                 {
-                    // The BasicInfo block is 39 registers, which is 78 bytes, for LarkMain to
-                    // parse.
-                    ushort[] bytes = modbusMaster.ReadInputRegisters((byte)iAddress[i],
-                        (ushort)RegisterModbusCAL.BasicInfo, (ushort)39);
-                    LarkMain larkmain = new LarkMain(false);
-                    using (MemoryStream ms = new MemoryStream())
+                    try
                     {
-                        BinaryWriter bw = new BinaryWriter(ms);
-                        for (int j = 0; j < bytes.Length; j++)
+                        // The BasicInfo block is 39 registers, which is 78 bytes, for LarkMain to
+                        // parse.
+                        ushort[] bytes = modbusMaster.ReadInputRegisters((byte)iAddress[i],
+                            (ushort)RegisterModbusCAL.BasicInfo, (ushort)39);
+                        LarkMain larkmain = new LarkMain(false);
+                        using (MemoryStream ms = new MemoryStream())
                         {
-                            byte[] d = BitConverter.GetBytes(bytes[j]);
-                            bw.Write(d[1]);
-                            bw.Write(d[0]);
+                            BinaryWriter bw = new BinaryWriter(ms);
+                            for (int j = 0; j < bytes.Length; j++)
+                            {
+                                byte[] d = BitConverter.GetBytes(bytes[j]);
+                                bw.Write(d[1]);
+                                bw.Write(d[0]);
+                            }
+                            ms.Seek(0, SeekOrigin.Begin);
+                            larkmain.Serialize(ms, FileAccess.Read);
                         }
-                        ms.Seek(0, SeekOrigin.Begin);
-                        larkmain.Serialize(ms, FileAccess.Read);
+                        SNConnectedEvent.Invoke(larkmain, iAddress[i]);
+                        // A rescan maps the address to the serial number of the sensor now there.
+                        SNS[iAddress[i]] = larkmain.SensorSN;
                     }
-                    SNConnectedEvent.Invoke(larkmain, iAddress[i]);
-                    // Dictionary.Add throws when an address is scanned twice, and the catch only
-                    // logs it, so the first serial number stays mapped to that address.
-                    SNS.Add(iAddress[i], larkmain.SensorSN);
-                }
-                catch (Exception e)
-                {
-                    LogHelper.WriteLog(GetType(), e.Message);
+                    catch (Exception e)
+                    {
+                        LogHelper.WriteLog(GetType(), e.Message);
+                    }
                 }
             }
         }
@@ -395,27 +415,31 @@ namespace BlueCAL1S.Protocol
         {
             Start();
             int address = GetAddressFromSN(serialNumber);
-            try
+            if (address == 0x00) return false;
+            lock (_lock)
             {
-                ushort[] bytes = modbusMaster.ReadInputRegisters((byte)address,
-                    (ushort)RegisterModbusCAL.BasicInfo, (ushort)39);
-                using (MemoryStream ms = new MemoryStream())
+                try
                 {
-                    BinaryWriter bw = new BinaryWriter(ms);
-                    for (int j = 0; j < bytes.Length; j++)
+                    ushort[] bytes = modbusMaster.ReadInputRegisters((byte)address,
+                        (ushort)RegisterModbusCAL.BasicInfo, (ushort)39);
+                    using (MemoryStream ms = new MemoryStream())
                     {
-                        byte[] b = BitConverter.GetBytes(bytes[j]);
-                        bw.Write(b[1]);
-                        bw.Write(b[0]);
+                        BinaryWriter bw = new BinaryWriter(ms);
+                        for (int j = 0; j < bytes.Length; j++)
+                        {
+                            byte[] b = BitConverter.GetBytes(bytes[j]);
+                            bw.Write(b[1]);
+                            bw.Write(b[0]);
+                        }
+                        ms.Seek(0, SeekOrigin.Begin);
+                        larkMain.Serialize(ms, FileAccess.Read);
                     }
-                    ms.Seek(0, SeekOrigin.Begin);
-                    larkMain.Serialize(ms, FileAccess.Read);
                 }
-            }
-            catch (Exception e)
-            {
-                LogHelper.WriteLog(GetType(), e.Message);
-                return false;
+                catch (Exception e)
+                {
+                    LogHelper.WriteLog(GetType(), e.Message);
+                    return false;
+                }
             }
             return true;
         }
@@ -429,126 +453,160 @@ namespace BlueCAL1S.Protocol
         {
             Start();
             int address = GetAddressFromSN(serialNumber);
+            if (address == 0x00) return;
 
-            try
+            lock (_lock)
             {
-                // restore factory calibration
-                ushort data = 0xFFFF;
-                modbusMaster.WriteSingleRegister((byte)address, (ushort)(RegisterModbusCAL.RestoreCalibration), data);
-                LogHelper.WriteLog(GetType(), string.Format("Restored Sensor {0} Factory Calibration", serialNumber));
+                try
+                {
+                    // restore factory calibration
+                    ushort data = 0xFFFF;
+                    modbusMaster.WriteSingleRegister((byte)address, (ushort)(RegisterModbusCAL.RestoreCalibration), data);
+                    LogHelper.WriteLog(GetType(), string.Format("Restored Sensor {0} Factory Calibration", serialNumber));
+                }
+                catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
             }
-            catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
 
             Thread.Sleep(500);
-            try
+            lock (_lock)
             {
-                ushort[] wsp = modbusMaster.ReadInputRegisters((byte)address,
-                    (ushort)RegisterModbusCAL.RestoreCalibrationStatus, (ushort)1);
-                result = wsp[0];
+                try
+                {
+                    ushort[] wsp = modbusMaster.ReadInputRegisters((byte)address,
+                        (ushort)RegisterModbusCAL.RestoreCalibrationStatus, (ushort)1);
+                    result = wsp[0];
+                }
+                catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
             }
-            catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
         }
 
         public void ZeroCalibrate(string serialNumber, ref ushort result)
         {
             Start();
             int address = GetAddressFromSN(serialNumber);
+            if (address == 0x00) return;
 
-            try
+            lock (_lock)
             {
-                ushort data = 0xFFFF;
-                modbusMaster.WriteSingleRegister((byte)address,
-                    (ushort)(RegisterModbusCAL.ZeroCalibration), data);
-                LogHelper.WriteLog(GetType(), "Zero Calibrate " + serialNumber);
+                try
+                {
+                    ushort data = 0xFFFF;
+                    modbusMaster.WriteSingleRegister((byte)address,
+                        (ushort)(RegisterModbusCAL.ZeroCalibration), data);
+                    LogHelper.WriteLog(GetType(), "Zero Calibrate " + serialNumber);
+                }
+                catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
             }
-            catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
 
             Thread.Sleep(500);
-            try
+            lock (_lock)
             {
-                ushort[] wsp = modbusMaster.ReadInputRegisters((byte)address,
-                    (ushort)RegisterModbusCAL.ZeroCalibrationStatus, (ushort)1);
-                result = wsp[0];
+                try
+                {
+                    ushort[] wsp = modbusMaster.ReadInputRegisters((byte)address,
+                        (ushort)RegisterModbusCAL.ZeroCalibrationStatus, (ushort)1);
+                    result = wsp[0];
+                }
+                catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
             }
-            catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
         }
 
         public void SpanCalibrate(string serialNumber, uint uSpan, ref ushort result)
         {
             Start();
             int address = GetAddressFromSN(serialNumber);
+            if (address == 0x00) return;
 
-            try
+            lock (_lock)
             {
-                // Splits uSpan into high and low words, e.g. 0x00012345 becomes {0x0001, 0x2345},
-                // and writes them high word first.
-                string str = string.Format("{0:X8}", uSpan);
-                Array.Reverse(BitConverter.GetBytes(uSpan));
-                ushort[] span = new ushort[]{
-                      ushort.Parse(str.Substring(0, 4), NumberStyles.HexNumber),
-                      ushort.Parse(str.Substring(4, 4), NumberStyles.HexNumber)
-                    };
-                modbusMaster.WriteMultipleRegisters((byte)address, 
-                    (ushort)(RegisterModbusCAL.SpanCalibration), span);
-                LogHelper.WriteLog(GetType(), "Span Calibrate " + serialNumber);
+                try
+                {
+                    // Splits uSpan into high and low words, e.g. 0x00012345 becomes {0x0001, 0x2345},
+                    // and writes them high word first.
+                    string str = string.Format("{0:X8}", uSpan);
+                    Array.Reverse(BitConverter.GetBytes(uSpan));
+                    ushort[] span = new ushort[]{
+                          ushort.Parse(str.Substring(0, 4), NumberStyles.HexNumber),
+                          ushort.Parse(str.Substring(4, 4), NumberStyles.HexNumber)
+                        };
+                    modbusMaster.WriteMultipleRegisters((byte)address, 
+                        (ushort)(RegisterModbusCAL.SpanCalibration), span);
+                    LogHelper.WriteLog(GetType(), "Span Calibrate " + serialNumber);
+                }
+                catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
             }
-            catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
 
             Thread.Sleep(500);
-            try
+            lock (_lock)
             {
-                ushort[] wsp = modbusMaster.ReadInputRegisters((byte)address,
-                    (ushort)RegisterModbusCAL.SpanCalibrationStatus, (ushort)1);
-                result = wsp[0];
+                try
+                {
+                    ushort[] wsp = modbusMaster.ReadInputRegisters((byte)address,
+                        (ushort)RegisterModbusCAL.SpanCalibrationStatus, (ushort)1);
+                    result = wsp[0];
+                }
+                catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
             }
-            catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
         }
 
         public void ApplyCalibrationData(string serialNumber, ref ushort result)
         {
             Start();
             int address = GetAddressFromSN(serialNumber);
+            if (address == 0x00) return;
 
-            try
+            lock (_lock)
             {
-                ushort data = 0xFFFF;
-                modbusMaster.WriteSingleRegister((byte)address, 
-                    (ushort)(RegisterModbusCAL.ActivateCalibration), data);
-                LogHelper.WriteLog(GetType(), string.Format("Overwriting Sensor {0} Calibration Data...", serialNumber));
+                try
+                {
+                    ushort data = 0xFFFF;
+                    modbusMaster.WriteSingleRegister((byte)address, 
+                        (ushort)(RegisterModbusCAL.ActivateCalibration), data);
+                    LogHelper.WriteLog(GetType(), string.Format("Overwriting Sensor {0} Calibration Data...", serialNumber));
+                }
+                catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
             }
-            catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
 
             Thread.Sleep(500);
-            try
+            lock (_lock)
             {
-                ushort[] wsp = modbusMaster.ReadInputRegisters((byte)address, 
-                    (ushort)RegisterModbusCAL.ActivateCalibrationStatus, (ushort)1);
-                result = wsp[0];
+                try
+                {
+                    ushort[] wsp = modbusMaster.ReadInputRegisters((byte)address, 
+                        (ushort)RegisterModbusCAL.ActivateCalibrationStatus, (ushort)1);
+                    result = wsp[0];
+                }
+                catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
             }
-            catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
         }
 
         public void HeatOnOff(int iAddress, bool bOn, ref ushort result)
         {
             Start();
-            try
+            lock (_lock)
             {
-                // The heater uses 0x00FF for on, not 0xFFFF as the calibration commands do.
-                ushort data = (ushort)(bOn ? 0xFF : 0x00);
-                modbusMaster.WriteSingleRegister((byte)iAddress,
-                    (ushort)(RegisterModbusCAL.Heater), data);
-                LogHelper.WriteLog(GetType(), bOn ? "Heat On" : "Heat Off");
+                try
+                {
+                    // The heater uses 0x00FF for on, not 0xFFFF as the calibration commands do.
+                    ushort data = (ushort)(bOn ? 0xFF : 0x00);
+                    modbusMaster.WriteSingleRegister((byte)iAddress,
+                        (ushort)(RegisterModbusCAL.Heater), data);
+                    LogHelper.WriteLog(GetType(), bOn ? "Heat On" : "Heat Off");
+                }
+                catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
             }
-            catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
 
             Thread.Sleep(500);
-            try
+            lock (_lock)
             {
-                ushort[] wsp = modbusMaster.ReadInputRegisters((byte)iAddress,
-                    (ushort)RegisterModbusCAL.HeaterStatus, (ushort)1);
-                result = wsp[0];
+                try
+                {
+                    ushort[] wsp = modbusMaster.ReadInputRegisters((byte)iAddress,
+                        (ushort)RegisterModbusCAL.HeaterStatus, (ushort)1);
+                    result = wsp[0];
+                }
+                catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
             }
-            catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
         }
     }
 }
