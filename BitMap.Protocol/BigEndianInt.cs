@@ -22,7 +22,7 @@ namespace BitMap.Protocol
         /// were.
         /// </summary>
         /// <param name="stream">stream to read</param>
-        public void Deserialize2(Stream stream)
+        public void Deserialize(Stream stream)
         {
             stream.Read(byData, 0, byData.Length);
         }

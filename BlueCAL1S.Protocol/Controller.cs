@@ -61,13 +61,12 @@ namespace BlueCAL1S.Protocol
             // reopens it.
             set
             {
-                SerialPort sport = value;
                 if (serialdevice.IsOpen) serialdevice.Close();
-                serialdevice.PortName = sport.PortName;
-                serialdevice.BaudRate = sport.BaudRate;
-                serialdevice.DataBits = sport.DataBits;
-                serialdevice.Parity = sport.Parity;
-                serialdevice.StopBits = sport.StopBits;
+                serialdevice.PortName = value.PortName;
+                serialdevice.BaudRate = value.BaudRate;
+                serialdevice.DataBits = value.DataBits;
+                serialdevice.Parity = value.Parity;
+                serialdevice.StopBits = value.StopBits;
             }
         }
         
@@ -185,7 +184,7 @@ namespace BlueCAL1S.Protocol
             try
             {
                 ushort[] inputs = modbusMaster.ReadInputRegisters((byte)(iAddress[index]),
-                            (ushort)RegisterModbusCAL.Reading, (ushort)(0x0c));//(0x2000), (0x000C)
+                            (ushort)RegisterModbusCAL.Reading, 0x0c);//(0x2000), (0x000C)
                 Datalog data = new Datalog();
                 data.Address = iAddress[index];
                 using (MemoryStream ms = new MemoryStream())
@@ -301,9 +300,8 @@ namespace BlueCAL1S.Protocol
 
         private bool DatalogAlreadyExisted(Datalog data)
         {
-            int self = data.Address;
             foreach (Datalog d in datalogs)
-                if (d.Address == self)
+                if (d.Address == data.Address)
                     return true;
 
             return false;
@@ -353,9 +351,9 @@ namespace BlueCAL1S.Protocol
         }
 
 
-        public void SetDAQFrequency(int millseconds)
+        public void SetDAQFrequency(int milliseconds)
         {
-            PollingFrequency = millseconds;
+            PollingFrequency = milliseconds;
         }
 
         public void ResetREC()
@@ -384,15 +382,15 @@ namespace BlueCAL1S.Protocol
                     {
                         // The BasicInfo block is 39 registers, which is 78 bytes, for LarkMain to
                         // parse.
-                        ushort[] bytes = modbusMaster.ReadInputRegisters((byte)iAddress[i],
-                            (ushort)RegisterModbusCAL.BasicInfo, (ushort)39);
+                        ushort[] registers = modbusMaster.ReadInputRegisters((byte)iAddress[i],
+                            (ushort)RegisterModbusCAL.BasicInfo, 39);
                         LarkMain larkmain = new LarkMain(false);
                         using (MemoryStream ms = new MemoryStream())
                         {
                             BinaryWriter bw = new BinaryWriter(ms);
-                            for (int j = 0; j < bytes.Length; j++)
+                            for (int j = 0; j < registers.Length; j++)
                             {
-                                byte[] d = BitConverter.GetBytes(bytes[j]);
+                                byte[] d = BitConverter.GetBytes(registers[j]);
                                 bw.Write(d[1]);
                                 bw.Write(d[0]);
                             }
@@ -420,14 +418,14 @@ namespace BlueCAL1S.Protocol
             {
                 try
                 {
-                    ushort[] bytes = modbusMaster.ReadInputRegisters((byte)address,
-                        (ushort)RegisterModbusCAL.BasicInfo, (ushort)39);
+                    ushort[] registers = modbusMaster.ReadInputRegisters((byte)address,
+                        (ushort)RegisterModbusCAL.BasicInfo, 39);
                     using (MemoryStream ms = new MemoryStream())
                     {
                         BinaryWriter bw = new BinaryWriter(ms);
-                        for (int j = 0; j < bytes.Length; j++)
+                        for (int j = 0; j < registers.Length; j++)
                         {
-                            byte[] b = BitConverter.GetBytes(bytes[j]);
+                            byte[] b = BitConverter.GetBytes(registers[j]);
                             bw.Write(b[1]);
                             bw.Write(b[0]);
                         }
@@ -472,9 +470,9 @@ namespace BlueCAL1S.Protocol
             {
                 try
                 {
-                    ushort[] wsp = modbusMaster.ReadInputRegisters((byte)address,
-                        (ushort)RegisterModbusCAL.RestoreCalibrationStatus, (ushort)1);
-                    result = wsp[0];
+                    ushort[] status = modbusMaster.ReadInputRegisters((byte)address,
+                        (ushort)RegisterModbusCAL.RestoreCalibrationStatus, 1);
+                    result = status[0];
                 }
                 catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
             }
@@ -503,9 +501,9 @@ namespace BlueCAL1S.Protocol
             {
                 try
                 {
-                    ushort[] wsp = modbusMaster.ReadInputRegisters((byte)address,
-                        (ushort)RegisterModbusCAL.ZeroCalibrationStatus, (ushort)1);
-                    result = wsp[0];
+                    ushort[] status = modbusMaster.ReadInputRegisters((byte)address,
+                        (ushort)RegisterModbusCAL.ZeroCalibrationStatus, 1);
+                    result = status[0];
                 }
                 catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
             }
@@ -524,7 +522,6 @@ namespace BlueCAL1S.Protocol
                     // Splits uSpan into high and low words, e.g. 0x00012345 becomes {0x0001, 0x2345},
                     // and writes them high word first.
                     string str = string.Format("{0:X8}", uSpan);
-                    Array.Reverse(BitConverter.GetBytes(uSpan));
                     ushort[] span = new ushort[]{
                           ushort.Parse(str.Substring(0, 4), NumberStyles.HexNumber),
                           ushort.Parse(str.Substring(4, 4), NumberStyles.HexNumber)
@@ -541,9 +538,9 @@ namespace BlueCAL1S.Protocol
             {
                 try
                 {
-                    ushort[] wsp = modbusMaster.ReadInputRegisters((byte)address,
-                        (ushort)RegisterModbusCAL.SpanCalibrationStatus, (ushort)1);
-                    result = wsp[0];
+                    ushort[] status = modbusMaster.ReadInputRegisters((byte)address,
+                        (ushort)RegisterModbusCAL.SpanCalibrationStatus, 1);
+                    result = status[0];
                 }
                 catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
             }
@@ -572,9 +569,9 @@ namespace BlueCAL1S.Protocol
             {
                 try
                 {
-                    ushort[] wsp = modbusMaster.ReadInputRegisters((byte)address, 
-                        (ushort)RegisterModbusCAL.ActivateCalibrationStatus, (ushort)1);
-                    result = wsp[0];
+                    ushort[] status = modbusMaster.ReadInputRegisters((byte)address, 
+                        (ushort)RegisterModbusCAL.ActivateCalibrationStatus, 1);
+                    result = status[0];
                 }
                 catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
             }
@@ -601,9 +598,9 @@ namespace BlueCAL1S.Protocol
             {
                 try
                 {
-                    ushort[] wsp = modbusMaster.ReadInputRegisters((byte)iAddress,
-                        (ushort)RegisterModbusCAL.HeaterStatus, (ushort)1);
-                    result = wsp[0];
+                    ushort[] status = modbusMaster.ReadInputRegisters((byte)iAddress,
+                        (ushort)RegisterModbusCAL.HeaterStatus, 1);
+                    result = status[0];
                 }
                 catch (Exception e) { LogHelper.WriteLog(GetType(), e.Message); }
             }

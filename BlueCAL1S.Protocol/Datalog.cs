@@ -62,14 +62,14 @@ namespace BlueCAL1S.Protocol
                 ms.Write(data, 0, data.Length);
                 ms.Seek(0, SeekOrigin.Begin);
 
-                byGasReading.Deserialize2(ms);
+                byGasReading.Deserialize(ms);
                 ms.Read(bySensorDet_Temp, 0, bySensorDet_Temp.Length);
                 ms.Read(bySensorLamp_Temp, 0, bySensorLamp_Temp.Length);
-                byGasSig_CTS.Deserialize2(ms);
-                byGasRef_CTS.Deserialize2(ms);
+                byGasSig_CTS.Deserialize(ms);
+                byGasRef_CTS.Deserialize(ms);
                 ms.Read(byAirPressure, 0, byAirPressure.Length);
                 ms.Read(byGasPressure, 0, byGasPressure.Length);
-                byGasCompensationReading.Deserialize2(ms);
+                byGasCompensationReading.Deserialize(ms);
             }
         }
 

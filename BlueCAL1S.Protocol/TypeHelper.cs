@@ -87,7 +87,7 @@ namespace BlueCAL1S.Protocol
             {
                 digit = iTemp % 10;
                 iTemp = iTemp / 10;
-                destination[index + n] = (byte)((int)'0' + digit);
+                destination[index + n] = (byte)('0' + digit);
                 n++;
             }
 
@@ -136,14 +136,14 @@ namespace BlueCAL1S.Protocol
 
         public static Delegate[] GetObjectEventList(object p_object, string p_eventName)
         {
-            FieldInfo propertyInfo = p_object.GetType().GetField(
+            FieldInfo fieldInfo = p_object.GetType().GetField(
                 p_eventName, BindingFlags.Static |
                 BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-            if (propertyInfo == null)
+            if (fieldInfo == null)
                 return null;
-            object g = propertyInfo.GetValue(p_object) as Delegate;
-            if (g != null)
-                return (g as Delegate).GetInvocationList();
+            Delegate eventDelegate = fieldInfo.GetValue(p_object) as Delegate;
+            if (eventDelegate != null)
+                return eventDelegate.GetInvocationList();
             return null;
         }
 
