@@ -130,8 +130,8 @@ namespace BitMap.Protocol
         /// Set all properties read only or not
         /// </summary>
         /// <param name="obj">the object</param>
-        /// <param name="m_bReadOnly">read only or not</param>
-        public static void SetReadOnly(Object obj, Boolean m_bReadOnly)
+        /// <param name="readOnly">read only or not</param>
+        public static void SetReadOnly(Object obj, Boolean readOnly)
         {
             // Only DataBitmap instances are changed; for any other object this method does
             // nothing.
@@ -143,7 +143,7 @@ namespace BitMap.Protocol
                     // Properties hidden with Browsable(false) keep their current read-only state.
                     if (pd.IsBrowsable)
                     {
-                        SetPropertyReadOnly(obj, pd.Name, m_bReadOnly);
+                        SetPropertyReadOnly(obj, pd.Name, readOnly);
                     }
                 }
             }
@@ -288,7 +288,7 @@ namespace BitMap.Protocol
         public static uint ToUint(String data)
         {
             if (data == "")
-                return (uint)0xFFFFFFFF;
+                return 0xFFFFFFFF;
             // Throws FormatException or OverflowException on bad input; the caller must handle it.
             return uint.Parse(data);
         }
@@ -302,10 +302,10 @@ namespace BitMap.Protocol
         {
             // Empty or unparsable text gives NaN, the float unset marker that MyToString shows as
             // empty text.
-            Single m_data = 0;
-            if (!Single.TryParse(data, out m_data))
-                m_data = Single.NaN;
-            return m_data;
+            Single result = 0;
+            if (!Single.TryParse(data, out result))
+                result = Single.NaN;
+            return result;
         }
         #endregion
 
@@ -410,7 +410,7 @@ namespace BitMap.Protocol
                 // This relies on private PropertyGrid members. Any failure, including a null
                 // field, is swallowed by the empty catch, and the splitter stays where it was.
                 FieldInfo fi = type.GetField("gridView", BindingFlags.Instance | BindingFlags.NonPublic);
-                Object gridView = (Object)fi.GetValue(obj);
+                Object gridView = fi.GetValue(obj);
 
                 MethodInfo mi = gridView.GetType().GetMethod("MoveSplitterTo", BindingFlags.NonPublic | BindingFlags.Instance);
                 mi.Invoke(gridView, new object[] { width });
@@ -429,10 +429,10 @@ namespace BitMap.Protocol
         /// <returns>The property name, NULL if property not found</returns>
         public static string GetPropertyName(object obj, string propertyDisplayName)
         {
-            PropertyDescriptorCollection attributes =
+            PropertyDescriptorCollection props =
                 TypeDescriptor.GetProperties(obj);
 
-            foreach (PropertyDescriptor pd in attributes)
+            foreach (PropertyDescriptor pd in props)
             {
                 // The first property whose display name matches wins, so duplicate display names
                 // hide the later ones.
@@ -440,7 +440,7 @@ namespace BitMap.Protocol
                     return pd.Name;
             }
             // Returns null when no property matches.
-            return default(string);
+            return null;
         }
         #endregion
     }

@@ -150,7 +150,7 @@ namespace BitMap.Protocol
                 // Big-endian 16-bit key. SensorTypeDict keys are bytes, so a key of 256 or more
                 // never matches and the result is an empty string.
                 int key = int.Parse(
-                    String.Format("{0:X2}{1:X2}", (int)bySensorID[0], (int)bySensorID[1]),
+                    String.Format("{0:X2}{1:X2}", bySensorID[0], bySensorID[1]),
                     System.Globalization.NumberStyles.HexNumber);
 
                 foreach (KeyValuePair<byte, string> item in TypeHelper.SensorTypeDict)
@@ -179,7 +179,7 @@ namespace BitMap.Protocol
                 // overflow int.Parse and throw, and an all-0xFF field does that too.
                 int key = int.Parse(
                     String.Format("{0:X2}{1:X2}{2:X2}{3:X2}",
-                    (int)bySensorSubID[0], (int)bySensorSubID[1], (int)bySensorSubID[2], (int)bySensorSubID[3]),
+                    bySensorSubID[0], bySensorSubID[1], bySensorSubID[2], bySensorSubID[3]),
                     System.Globalization.NumberStyles.HexNumber);
 
                 foreach (KeyValuePair<int, string[]> item in TypeHelper.SensorSubIdDict)
@@ -253,7 +253,7 @@ namespace BitMap.Protocol
             {
                 // Big-endian key, as in SensorType. Unknown codes show as an empty string.
                 int key = int.Parse(
-                    String.Format("{0:X2}{1:X2}", (int)byReadingUnitCode[0], (int)byReadingUnitCode[1]),
+                    String.Format("{0:X2}{1:X2}", byReadingUnitCode[0], byReadingUnitCode[1]),
                     System.Globalization.NumberStyles.HexNumber);
 
                 foreach (KeyValuePair<byte, string> item in TypeHelper.ReadingUnitDict)
@@ -284,7 +284,7 @@ namespace BitMap.Protocol
                 // limit and the minimum calibration value.
                 return uint.Parse(
                     String.Format("{0:X2}{1:X2}{2:X2}{3:X2}",
-                    (uint)byRange1[0], (uint)byRange1[1], (uint)byRange1[2], (uint)byRange1[3]),
+                    byRange1[0], byRange1[1], byRange1[2], byRange1[3]),
                     System.Globalization.NumberStyles.HexNumber);
             }
         }
@@ -303,7 +303,7 @@ namespace BitMap.Protocol
             {
                 return uint.Parse(
                     String.Format("{0:X2}{1:X2}{2:X2}{3:X2}",
-                    (uint)byRange2[0], (uint)byRange2[1], (uint)byRange2[2], (uint)byRange2[3]),
+                    byRange2[0], byRange2[1], byRange2[2], byRange2[3]),
                     System.Globalization.NumberStyles.HexNumber);
             }
         }
@@ -321,7 +321,7 @@ namespace BitMap.Protocol
             {
                 return uint.Parse(
                     String.Format("{0:X2}{1:X2}{2:X2}{3:X2}",
-                    (uint)byAlarmLimit1[0], (uint)byAlarmLimit1[1], (uint)byAlarmLimit1[2], (uint)byAlarmLimit1[3]),
+                    byAlarmLimit1[0], byAlarmLimit1[1], byAlarmLimit1[2], byAlarmLimit1[3]),
                     System.Globalization.NumberStyles.HexNumber);
             }
         }
@@ -339,7 +339,7 @@ namespace BitMap.Protocol
             {
                 return uint.Parse(
                     String.Format("{0:X2}{1:X2}{2:X2}{3:X2}",
-                    (uint)byAlarmLimit2[0], (uint)byAlarmLimit2[1], (uint)byAlarmLimit2[2], (uint)byAlarmLimit2[3]),
+                    byAlarmLimit2[0], byAlarmLimit2[1], byAlarmLimit2[2], byAlarmLimit2[3]),
                     System.Globalization.NumberStyles.HexNumber);
             }
         }
@@ -357,7 +357,7 @@ namespace BitMap.Protocol
             {
                 return uint.Parse(
                     String.Format("{0:X2}{1:X2}{2:X2}{3:X2}",
-                    (uint)byDriftLimit[0], (uint)byDriftLimit[1], (uint)byDriftLimit[2], (uint)byDriftLimit[3]),
+                    byDriftLimit[0], byDriftLimit[1], byDriftLimit[2], byDriftLimit[3]),
                     System.Globalization.NumberStyles.HexNumber);
             }
         }
@@ -375,7 +375,7 @@ namespace BitMap.Protocol
             {
                 return uint.Parse(
                     String.Format("{0:X2}{1:X2}{2:X2}{3:X2}",
-                    (uint)byMinCalibrationValue[0], (uint)byMinCalibrationValue[1], (uint)byMinCalibrationValue[2], (uint)byMinCalibrationValue[3]),
+                    byMinCalibrationValue[0], byMinCalibrationValue[1], byMinCalibrationValue[2], byMinCalibrationValue[3]),
                     System.Globalization.NumberStyles.HexNumber);
             }
             
